@@ -1,0 +1,9 @@
+namespace BrideVex
+{
+    /// <summary>
+    /// An empty class.
+    /// </summary>
+    public class PluginManifest
+    {
+    }
+}
