@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace BrideVex
+namespace BrideVex.Models
 {
     /// <summary>
     /// Equality rests only on actionKey, which is excluded from JSON, so two loaded actions both

@@ -13,6 +13,7 @@ using System.Windows.Media.Imaging;
 
 namespace BrideVex
 {
+    using BrideVex.Models;
     /// <summary>
     /// Interaction logic for ActionEditor.xaml
     /// </summary>

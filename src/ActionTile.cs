@@ -15,6 +15,7 @@ using System.Windows.Media.Imaging;
 
 namespace BrideVex
 {
+    using BrideVex.Models;
     /// <summary>
     /// Interaction logic for ActionTile.xaml
     /// </summary>

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 namespace BrideVex
 {
+    using BrideVex.Models;
     /// <summary>
     /// Actions is keyed by "col,row" grid position, e.g. "2,1".
     /// </summary>

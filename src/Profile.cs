@@ -7,6 +7,7 @@ using System.Windows.Controls;
 
 namespace BrideVex
 {
+    using BrideVex.Models;
     /// <summary>
     /// Ordering and equality use uuid only; a null uuid throws.
     /// </summary>

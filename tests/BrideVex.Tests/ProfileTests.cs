@@ -1,0 +1,78 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+namespace BrideVex.Tests
+{
+    using BrideVex.Models;
+
+    public class ProfileTests : IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "BrideVexTests_" + Guid.NewGuid().ToString("N"));
+
+        public ProfileTests()
+        {
+            Directory.CreateDirectory(root);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
+        }
+
+        private static ProfileManifest ManifestWith(string key, Action action)
+        {
+            Controller c = new Controller { Type = "Keypad", Actions = new Dictionary<string, Action> { { key, action } } };
+            return new ProfileManifest { Controllers = new List<Controller> { c } };
+        }
+
+        [Fact]
+        public void Update_WritesKeysImagesAndSubProfiles_AndReplacesTheOldFolder()
+        {
+            string pageDir = Path.Combine(root, "PAGE");
+            Directory.CreateDirectory(Path.Combine(pageDir, "Images"));
+            File.WriteAllText(Path.Combine(pageDir, "Images", "key.png"), "png");
+            File.WriteAllText(Path.Combine(pageDir, "stray.txt"), "old");
+            Action act = new Action { Name = "Key", UUID = "com.test.key", States = JArray.Parse("[{\"Image\":\"Images/key.png\"}]"), assetFolder = pageDir };
+            ProfileManifest mani = ManifestWith("1,2", act);
+            mani.Controllers[0].Actions.Add("3,0", null);
+            Profile page = new Profile("PAGE", mani, new DirectoryInfo(pageDir)) { hasChanged = true };
+            page.subProfiles.Add(new Profile("SUB.sdProfile", ManifestWith("0,0", new Action { UUID = "com.test.sub" }), null));
+
+            page.Update();
+
+            string json = File.ReadAllText(Path.Combine(pageDir, "manifest.json"));
+            Assert.Contains("\"1,2\":{", json);
+            Assert.DoesNotContain("3,0", json);
+            Assert.DoesNotContain("null", json);
+            Assert.Equal("png", File.ReadAllText(Path.Combine(pageDir, "Images", "key.png")));
+            Assert.True(File.Exists(Path.Combine(pageDir, "Profiles", "SUB.sdProfile", "manifest.json")));
+            Assert.False(File.Exists(Path.Combine(pageDir, "stray.txt")));
+            Assert.False(Directory.Exists(pageDir + ".fake"));
+            Assert.False(page.hasChanged);
+        }
+
+        [Fact]
+        public void SaveNew_UnderAParentLandsInItsProfiles_AndCleanPromotesTheFake()
+        {
+            Profile parent = new Profile("PARENT", ManifestWith("0,0", new Action { UUID = "p" }), new DirectoryInfo(Path.Combine(root, "PARENT")));
+            Profile child = new Profile("CHILD.sdProfile", ManifestWith("0,0", new Action { UUID = "c" }), null) { parent = parent, isNew = true };
+
+            child.SaveNew(Path.Combine(root, "elsewhere"));
+
+            string childDir = Path.Combine(root, "PARENT", "Profiles", "CHILD.sdProfile");
+            Assert.Equal(childDir, child.myPath.FullName);
+            Assert.Contains("\"UUID\":\"c\"", File.ReadAllText(Path.Combine(childDir, "manifest.json")));
+            Assert.False(child.isNew);
+
+            Directory.CreateDirectory(childDir + ".fake");
+            File.WriteAllText(Path.Combine(childDir + ".fake", "manifest.json"), "{}");
+            child.Clean(root);
+
+            Assert.Equal("{}", File.ReadAllText(Path.Combine(childDir, "manifest.json")));
+            Assert.False(Directory.Exists(childDir + ".fake"));
+        }
+    }
+}
