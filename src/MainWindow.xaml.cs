@@ -426,6 +426,7 @@ namespace BrideVex
                                     {
                                         pair.Value.imagePath = Path.Combine(profile.FullName, mainImg);
                                     }
+                                    pair.Value.assetFolder = profile.FullName;
                                 }
                             }
                             // The parent link is set only after the subtree and the tile counts
@@ -1187,6 +1188,7 @@ namespace BrideVex
             if (dev != null)
             {
                 ProfileManifest mani = new ProfileManifest();
+                mani.Controllers = new List<Controller> { new Controller() };
                 // The new profile has no folder and uses a placeholder name. It is only shown on
                 // the panel and is not added to any device.
                 Profile prof = new Profile("tbd", mani, null!);

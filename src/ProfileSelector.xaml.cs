@@ -40,6 +40,10 @@ namespace BrideVex
                 SDDevice dev = MainWindow.allDevices[devUuid];
                 TreeViewItem groupItem = new TreeViewItem();
                 groupItem.Header = dev;
+                foreach (SdProfile sdProf in dev.profiles)
+                {
+                    AddProfileToNode(groupItem, sdProf.profiles);
+                }
 
                 tvProfiles.Items.Add(groupItem);
             }

@@ -202,8 +202,8 @@ namespace BrideVex
         }
 
         /// <summary>
-        /// Returns true as soon as the uuid is found at any depth, and false when it appears
-        /// nowhere.
+        /// Removes the first profile with the uuid, at any depth, from the list that holds it and
+        /// returns true; false when it appears nowhere.
         /// </summary>
         public bool RemoveProfile(string uuid)
         {
@@ -213,6 +213,7 @@ namespace BrideVex
                 {
                     if (profile.uuid.Equals(uuid))
                     {
+                        sdProfile.profiles.Remove(profile);
                         return true;
                     }
                     else
@@ -234,6 +235,7 @@ namespace BrideVex
             {
                 if (profile.uuid.Equals(uuid))
                 {
+                    master.subProfiles.Remove(profile);
                     return true;
                 }
                 else

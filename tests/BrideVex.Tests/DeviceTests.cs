@@ -44,6 +44,18 @@ namespace BrideVex.Tests
         }
 
         [Fact]
+        public void RemoveProfile_TakesOutAPageOrANestedProfile_AndRefusesAnUnknownUuid()
+        {
+            Assert.False(device.RemoveProfile("MISSING"));
+            Assert.True(device.RemoveProfile("DEEPEST.sdProfile"));
+            Assert.Null(device.GetProfile("DEEPEST.sdProfile"));
+            Assert.Same(nested, device.GetProfile("NESTED.sdProfile"));
+            Assert.True(device.RemoveProfile("PAGE"));
+            Assert.Null(device.GetProfile("PAGE"));
+            Assert.Empty(sdProfile.profiles);
+        }
+
+        [Fact]
         public void RemoveSdProfile_TakesOutOnlyAKnownGuid()
         {
             Assert.False(device.RemoveSdProfile(Guid.NewGuid()));
