@@ -1476,15 +1476,16 @@ namespace BrideVex
         /// Writes only changed profiles, but always recurses into every sub-profile, because a
         /// changed child can sit under an unchanged parent.
         /// </summary>
-        private void SaveRecursively(Profile prof)
+        private void SaveRecursively(Profile prof, List<Profile> updated)
         {
             if (prof.hasChanged)
             {
                 prof.Update();
+                updated.Add(prof);
             }
             foreach (Profile pr in prof.subProfiles)
             {
-                SaveRecursively(pr);
+                SaveRecursively(pr, updated);
             }
         }
 
@@ -1912,15 +1913,20 @@ namespace BrideVex
             {
                 tbSaving.Visibility = Visibility.Visible;
                 DoEvents();
+                List<Profile> updated = new List<Profile>();
                 foreach (SDDevice dev in allDevices.Values)
                 {
                     foreach (SdProfile sdProf in dev.profiles)
                     {
                         foreach (Profile prof in sdProf.profiles)
                         {
-                            SaveRecursively(prof);
+                            SaveRecursively(prof, updated);
                         }
                     }
+                }
+                foreach (Profile prof in updated)
+                {
+                    prof.Clean(defs.profilesDir);
                 }
                 // Deletions run after all writes.
                 foreach (SdProfile prof in toDelete)

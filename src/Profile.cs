@@ -263,8 +263,8 @@ namespace BrideVex
         }
 
         /// <summary>
-        /// Writes everything to a ".fake" sibling first, then deletes the real folder and moves the
-        /// copy in, so the saved tree fully replaces the old one.
+        /// Writes everything to a ".fake" sibling; Clean later replaces the real folder with it, so
+        /// the saved tree fully replaces the old one.
         /// </summary>
         public void Update()
         {
@@ -295,16 +295,6 @@ namespace BrideVex
                 {
                     this.SaveSubProfile(prof, fakePath2);
                 }
-            }
-
-
-            DirectoryInfo realDir = this.myPath;
-            string realPath = this.myPath.FullName;
-            // If the real folder is missing this throws and the ".fake" copy stays behind.
-            realDir.Delete(true);
-            if (Directory.Exists(fakePath))
-            {
-                Directory.Move(fakePath, realPath);
             }
         }
 

@@ -42,6 +42,7 @@ namespace BrideVex.Tests
             page.subProfiles.Add(new Profile("SUB.sdProfile", ManifestWith("0,0", new Action { UUID = "com.test.sub" }), null));
 
             page.Update();
+            page.Clean(root);
 
             string json = File.ReadAllText(Path.Combine(pageDir, "manifest.json"));
             Assert.Contains("\"1,2\":{", json);
@@ -55,7 +56,7 @@ namespace BrideVex.Tests
         }
 
         [Fact]
-        public void SaveNew_UnderAParentLandsInItsProfiles_AndCleanPromotesTheFake()
+        public void SaveNew_UnderAParentLandsInItsProfiles()
         {
             Profile parent = new Profile("PARENT", ManifestWith("0,0", new Action { UUID = "p" }), new DirectoryInfo(Path.Combine(root, "PARENT")));
             Profile child = new Profile("CHILD.sdProfile", ManifestWith("0,0", new Action { UUID = "c" }), null) { parent = parent, isNew = true };
@@ -66,13 +67,31 @@ namespace BrideVex.Tests
             Assert.Equal(childDir, child.myPath.FullName);
             Assert.Contains("\"UUID\":\"c\"", File.ReadAllText(Path.Combine(childDir, "manifest.json")));
             Assert.False(child.isNew);
+        }
 
-            Directory.CreateDirectory(childDir + ".fake");
-            File.WriteAllText(Path.Combine(childDir + ".fake", "manifest.json"), "{}");
-            child.Clean(root);
+        [Fact]
+        public void UpdateThenClean_KeysSwappedBetweenPages_KeepTheirImages()
+        {
+            string dirA = Path.Combine(root, "A");
+            string dirB = Path.Combine(root, "B");
+            Directory.CreateDirectory(Path.Combine(dirA, "Images"));
+            Directory.CreateDirectory(Path.Combine(dirB, "Images"));
+            File.WriteAllText(Path.Combine(dirA, "Images", "a.png"), "a");
+            File.WriteAllText(Path.Combine(dirB, "Images", "b.png"), "b");
+            Action actA = new Action { UUID = "a", States = JArray.Parse("[{\"Image\":\"Images/a.png\"}]"), assetFolder = dirA };
+            Action actB = new Action { UUID = "b", States = JArray.Parse("[{\"Image\":\"Images/b.png\"}]"), assetFolder = dirB };
+            Profile pageA = new Profile("A", ManifestWith("0,0", actB), new DirectoryInfo(dirA));
+            Profile pageB = new Profile("B", ManifestWith("0,0", actA), new DirectoryInfo(dirB));
 
-            Assert.Equal("{}", File.ReadAllText(Path.Combine(childDir, "manifest.json")));
-            Assert.False(Directory.Exists(childDir + ".fake"));
+            pageA.Update();
+            pageB.Update();
+            pageA.Clean(root);
+            pageB.Clean(root);
+
+            Assert.Equal("b", File.ReadAllText(Path.Combine(dirA, "Images", "b.png")));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(dirB, "Images", "a.png")));
+            Assert.False(File.Exists(Path.Combine(dirA, "Images", "a.png")));
+            Assert.False(Directory.Exists(dirA + ".fake") || Directory.Exists(dirB + ".fake"));
         }
     }
 }
