@@ -581,9 +581,7 @@ namespace BrideVex
             tb.FontSize = 5;
             tb.Inlines.Add("");
             panel.Children.Add(tb);
-            // The handler is added again each time a header is rebuilt for the same item, so
-            // repeated updates pile up subscriptions. The IsSelected guard in the handler limits
-            // what each of them can do.
+            ite.MouseDoubleClick -= Ite_MouseDoubleClick;
             ite.MouseDoubleClick += Ite_MouseDoubleClick;
             ite.Header = panel;
         }
@@ -600,6 +598,7 @@ namespace BrideVex
             tb.FontSize = 5;
             tb.Inlines.Add("");
             panel.Children.Add(tb);
+            ite.MouseDoubleClick -= Ite_MouseDoubleClick;
             ite.MouseDoubleClick += Ite_MouseDoubleClick;
             ite.Header = panel;
         }
