@@ -122,6 +122,7 @@ namespace BrideVex
 
             if (currAct != null)
             {
+                img.Children.Clear();
                 this.ToolTip = currAct.UUID;
 
                 string actImage = null;
