@@ -189,10 +189,10 @@ namespace BrideVex
             foreach (PropertyTile pt in pnlSettings.Children)
             {
                 pt.tbValue.IsReadOnly = (bool)cbSettingsLocked.IsChecked;
-                pt.cMenu.IsEnabled = (bool)cbSettingsLocked.IsChecked;
+                pt.cMenu.IsEnabled = !(bool)cbSettingsLocked.IsChecked;
                 foreach (Control c in pt.cMenu.Items)
                 {
-                    c.IsEnabled = (bool)cbSettingsLocked.IsChecked;
+                    c.IsEnabled = !(bool)cbSettingsLocked.IsChecked;
                 }
                 if (pt.tbValue.IsReadOnly)
                 {
