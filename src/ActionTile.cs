@@ -140,7 +140,6 @@ namespace BrideVex
                     }
                     else
                     {
-                        img.Children.Clear();
                         mainBorder.Background = Brushes.Black;          //findtags: colorless-tiles
                     }
                 }
