@@ -1908,11 +1908,11 @@ namespace BrideVex
             {
                 return false;
             }
+            List<Profile> updated = new List<Profile>();
             try
             {
                 tbSaving.Visibility = Visibility.Visible;
                 DoEvents();
-                List<Profile> updated = new List<Profile>();
                 foreach (SDDevice dev in allDevices.Values)
                 {
                     foreach (SdProfile sdProf in dev.profiles)
@@ -1933,16 +1933,23 @@ namespace BrideVex
                     prof.Delete(defs.profilesDir);
                 }
                 // The dirty flag is cleared only when the whole save finishes. An exception leaves
-                // the flag set and the saving banner visible.
+                // the flag set.
                 somethingChanged.IsChecked = false;
                 tbSaving.Visibility = Visibility.Hidden;
                 DoEvents();
             }
-            catch
+            catch (Exception ex)
             {
+                // The pages written in this run are marked changed again, so the next Save
+                // writes them anew.
+                foreach (Profile prof in updated)
+                {
+                    prof.hasChanged = true;
+                }
+                tbSaving.Visibility = Visibility.Hidden;
+                MessageBox.Show("Saving failed: " + ex.Message, "Error", MessageBoxButton.OK);
+                return false;
             }
-            // This returns true even when an exception was swallowed above, so the caller goes on
-            // to reload or close.
             return true;
         }
 

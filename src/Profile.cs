@@ -239,26 +239,20 @@ namespace BrideVex
         }
 
         /// <summary>
-        /// Deletes the profile folder and promotes a leftover ".fake" folder in its place, ignoring
-        /// errors.
+        /// Deletes the profile folder and promotes a leftover ".fake" folder in its place; a
+        /// failure is thrown to the caller.
         /// </summary>
         public void Clean(string elgatoPath)
         {
-            try
+            string dirPath = this.myPath.FullName;
+            string dirPathFake = this.myPath.FullName + ".fake";
+            if (Directory.Exists(dirPath))
             {
-                string dirPath = this.myPath.FullName;
-                string dirPathFake = this.myPath.FullName + ".fake";
-                if (Directory.Exists(dirPath))
-                {
-                    Directory.Delete(dirPath, true);
-                }
-                if (Directory.Exists(dirPathFake))
-                {
-                    Directory.Move(dirPathFake, dirPath);
-                }
+                Directory.Delete(dirPath, true);
             }
-            catch (Exception)
+            if (Directory.Exists(dirPathFake))
             {
+                Directory.Move(dirPathFake, dirPath);
             }
         }
 
@@ -285,8 +279,6 @@ namespace BrideVex
 
             string fakePath = Path.Combine(new string[] { this.myPath.FullName + ".fake" } );
             this.SaveNewProfile(fakePath);
-            // Cleared even if saving failed, since SaveNewProfile swallows errors.
-            this.hasChanged = false;
             //save subprofiles
             if ( this.subProfiles != null && this.subProfiles.Count > 0 )
             {
@@ -296,6 +288,7 @@ namespace BrideVex
                     this.SaveSubProfile(prof, fakePath2);
                 }
             }
+            this.hasChanged = false;
         }
 
         /// <summary>
@@ -377,58 +370,54 @@ namespace BrideVex
 
         /// <summary>
         /// Replaces any existing folder, writes manifest.json with "\n" line endings and no nulls,
-        /// then copies images from each action's assetFolder; any failure is swallowed, leaving a
-        /// partial folder.
+        /// then copies images from each action's assetFolder; a failure is thrown to the caller,
+        /// leaving a partial folder.
         /// </summary>
         private void SaveNewProfile( string profileDir)
         {
-            try
+            DirectoryInfo di = new DirectoryInfo(profileDir);
+            if (di.Exists)
             {
-                DirectoryInfo di = new DirectoryInfo(profileDir);
-                if (di.Exists)
+                di.Delete(true);
+            }
+            di.Create();
+            //save the manifest
+            using (StreamWriter sw = File.CreateText( Path.Combine(profileDir, "manifest.json")))
+            {
+                sw.NewLine = "\n";
+                JsonSerializer serializer = JsonSerializer.Create(new JsonSerializerSettings
                 {
-                    di.Delete(true);
-                }
-                di.Create();
-                //save the manifest
-                using (StreamWriter sw = File.CreateText( Path.Combine(profileDir, "manifest.json")))
+                    Formatting = Formatting.None,
+                    NullValueHandling = NullValueHandling.Ignore
+                });
+                serializer.Serialize(sw, this.manifest);
+            }
+            //copy avaialble images
+            if (this.manifest.Controllers != null)
+            {
+                DirectoryInfo imgDir = new DirectoryInfo(Path.Combine(profileDir, "Images"));
+                foreach (Controller c in this.manifest.Controllers)
                 {
-                    sw.NewLine = "\n";
-                    JsonSerializer serializer = JsonSerializer.Create(new JsonSerializerSettings
+                    if (c.Actions != null)
                     {
-                        Formatting = Formatting.None,
-                        NullValueHandling = NullValueHandling.Ignore
-                    });
-                    serializer.Serialize(sw, this.manifest);
-                }
-                //copy avaialble images
-                if (this.manifest.Controllers != null)
-                {
-                    DirectoryInfo imgDir = new DirectoryInfo(Path.Combine(profileDir, "Images"));
-                    foreach (Controller c in this.manifest.Controllers)
-                    {
-                        if (c.Actions != null)
+                        foreach (Action a in c.Actions.Values)
                         {
-                            foreach (Action a in c.Actions.Values)
+                            foreach (string img in a.GetAllImages())
                             {
-                                foreach (string img in a.GetAllImages())
+                                if (!imgDir.Exists)
                                 {
-                                    if (!imgDir.Exists)
-                                    {
-                                        imgDir.Create();
-                                    }
-                                    FileInfo fi = new FileInfo(Path.Combine(a.assetFolder, img));
-                                    // The image keeps its manifest-relative path, so it lands
-                                    // under Images only if that path starts with it.
-                                    string newPath = Path.Combine( profileDir, img );
-                                    fi.CopyTo(newPath, true);
+                                    imgDir.Create();
                                 }
+                                FileInfo fi = new FileInfo(Path.Combine(a.assetFolder, img));
+                                // The image keeps its manifest-relative path, so it lands
+                                // under Images only if that path starts with it.
+                                string newPath = Path.Combine( profileDir, img );
+                                fi.CopyTo(newPath, true);
                             }
                         }
                     }
                 }
             }
-            catch( Exception ) { }
         }
 
         /// <summary>

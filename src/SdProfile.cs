@@ -45,16 +45,12 @@ namespace BrideVex
 
         public void Delete(string elgatoPath)
         {
-            try
-            {
-                // ToUpper runs on the whole combined path, so the base folder is upper-cased along
-                // with the guid.
-                string profilePath = Path.Combine(elgatoPath, guid.ToString()).ToUpper() + ".sdProfile";
-                // Deletes recursively, and a missing folder is skipped.
-                if (Directory.Exists(profilePath)) Directory.Delete(profilePath, true);
-                return;
-            }
-            catch (Exception) { }
+            // ToUpper runs on the whole combined path, so the base folder is upper-cased along
+            // with the guid.
+            string profilePath = Path.Combine(elgatoPath, guid.ToString()).ToUpper() + ".sdProfile";
+            // Deletes recursively, and a missing folder is skipped; a failure is thrown to the
+            // caller.
+            if (Directory.Exists(profilePath)) Directory.Delete(profilePath, true);
         }
     }
 

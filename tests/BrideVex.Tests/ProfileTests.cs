@@ -56,6 +56,18 @@ namespace BrideVex.Tests
         }
 
         [Fact]
+        public void Update_WhenAnImageCannotBeCopied_ThrowsAndKeepsThePageChanged()
+        {
+            string pageDir = Path.Combine(root, "PAGE");
+            Directory.CreateDirectory(pageDir);
+            Action act = new Action { UUID = "k", States = JArray.Parse("[{\"Image\":\"Images/gone.png\"}]"), assetFolder = pageDir };
+            Profile page = new Profile("PAGE", ManifestWith("0,0", act), new DirectoryInfo(pageDir)) { hasChanged = true };
+
+            Assert.ThrowsAny<IOException>(() => page.Update());
+            Assert.True(page.hasChanged);
+        }
+
+        [Fact]
         public void SaveNew_UnderAParentLandsInItsProfiles()
         {
             Profile parent = new Profile("PARENT", ManifestWith("0,0", new Action { UUID = "p" }), new DirectoryInfo(Path.Combine(root, "PARENT")));
