@@ -1417,6 +1417,10 @@ namespace BrideVex
             ProfilePanel pp = (ProfilePanel)((Grid)((Border)((TilePanel)((Border)((Grid)tilBeingEdited.Parent).Parent).Parent).Parent).Parent).Parent;
             foreach (var contr in pp.myProfile.manifest.Controllers)
             {
+                if (contr.Actions == null)
+                {
+                    continue;
+                }
                 foreach (Models.Action act in contr.Actions.Values)
                 {
                     if (act.Settings != null)
@@ -1734,6 +1738,10 @@ namespace BrideVex
                 }
                 foreach (Controller contr in prof.manifest.Controllers)
                 {
+                    if (contr.Actions == null)
+                    {
+                        continue;
+                    }
                     // new id for each profile!
                     string profID = Guid.NewGuid().ToString();
                     foreach (string key in contr.Actions.Keys)

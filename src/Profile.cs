@@ -264,6 +264,8 @@ namespace BrideVex
         {
             foreach (Controller c in this.manifest.Controllers) //for now there should only be 1
             {
+                if (c.Actions == null)
+                    continue;
                 List<string> noAction = new List<string>();
                 //clean up obsolete actions
                 foreach (string key in c.Actions.Keys )
@@ -292,13 +294,15 @@ namespace BrideVex
         }
 
         /// <summary>
-        /// Cleans this profile's controllers, not the subprofile's, then saves the subprofile and
-        /// recurses under "Profiles".
+        /// Cleans the subprofile's controllers, then saves the subprofile and recurses under
+        /// "Profiles".
         /// </summary>
         private void SaveSubProfile( Profile subProf, string newBasePath )
         {
-            foreach (Controller c in this.manifest.Controllers) //for now there should only be 1
+            foreach (Controller c in subProf.manifest.Controllers) //for now there should only be 1
             {
+                if (c.Actions == null)
+                    continue;
                 List<string> noAction = new List<string>();
                 //clean up obsolete actions
                 foreach (string key in c.Actions.Keys)
@@ -336,6 +340,8 @@ namespace BrideVex
             //cleanup controller
             foreach (Controller c in this.manifest.Controllers) //for now there should only be 1
             {
+                if (c.Actions == null)
+                    continue;
                 List<string> noAction = new List<string>();
                 //clean up obsolete actions
                 foreach (string key in c.Actions.Keys)

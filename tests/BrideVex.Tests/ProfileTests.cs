@@ -56,6 +56,27 @@ namespace BrideVex.Tests
         }
 
         [Fact]
+        public void Update_SubProfileWithEmptiedKeys_AndAControllerWithoutActions_KeepsTheImages()
+        {
+            string pageDir = Path.Combine(root, "PAGE");
+            string subDir = Path.Combine(pageDir, "Profiles", "SUB.sdProfile");
+            Directory.CreateDirectory(Path.Combine(subDir, "Images"));
+            File.WriteAllText(Path.Combine(subDir, "Images", "s.png"), "s");
+            ProfileManifest mani = ManifestWith("0,0", new Action { UUID = "p" });
+            mani.Controllers.Add(new Controller { Type = "Encoder" });
+            Profile page = new Profile("PAGE", mani, new DirectoryInfo(pageDir)) { hasChanged = true };
+            ProfileManifest subMani = ManifestWith("0,0", null);
+            subMani.Controllers[0].Actions.Add("1,0", new Action { UUID = "s", States = JArray.Parse("[{\"Image\":\"Images/s.png\"}]"), assetFolder = subDir });
+            page.subProfiles.Add(new Profile("SUB.sdProfile", subMani, new DirectoryInfo(subDir)));
+
+            page.Update();
+            page.Clean(root);
+
+            Assert.Equal("s", File.ReadAllText(Path.Combine(subDir, "Images", "s.png")));
+            Assert.DoesNotContain("null", File.ReadAllText(Path.Combine(subDir, "manifest.json")));
+        }
+
+        [Fact]
         public void Update_WhenAnImageCannotBeCopied_ThrowsAndKeepsThePageChanged()
         {
             string pageDir = Path.Combine(root, "PAGE");
