@@ -575,8 +575,11 @@ namespace BrideVex
             tb2.Inlines.Add(prof.guid.ToString("D").ToUpper());
             panel.Children.Add(tb1);
             panel.Children.Add(tb2);
-            // Requires at least one page. An SdProfile with an empty profiles list throws here.
-            panel.Children.Add(prof.profiles[0].GetMiniPanel(16));
+            // The preview shows the first page; a profile without pages gets none.
+            if (prof.profiles.Count > 0)
+            {
+                panel.Children.Add(prof.profiles[0].GetMiniPanel(16));
+            }
             TextBlock tb = new TextBlock();
             tb.FontSize = 5;
             tb.Inlines.Add("");
@@ -608,8 +611,8 @@ namespace BrideVex
             TreeViewItem item = (sender as TreeViewItem)!;
             // A double-click bubbles up through every ancestor TreeViewItem. Only the item that is
             // actually selected reacts, so a single double-click loads one profile and not its
-            // whole ancestor chain.
-            if (!item.IsSelected)
+            // whole ancestor chain. A top-level profile without pages has nothing to load.
+            if (!item.IsSelected || (item.Tag is SdProfile && ((SdProfile)item.Tag).profiles.Count == 0))
             {
                 return;
             }
@@ -1052,8 +1055,8 @@ namespace BrideVex
                     Border? actionBorder = sender as Border;
                     object? obj = e.Data.GetData("Object");
                     // A top-level profile dropped on a panel opens its first page. Other payloads,
-                    // such as a device, are ignored.
-                    if (obj is SdProfile)
+                    // such as a device or a profile without pages, are ignored.
+                    if (obj is SdProfile && ((SdProfile)obj).profiles.Count > 0)
                     {
                         LoadProfileOnBorder(actionBorder!, ((SdProfile)obj).profiles[0]);
                     }
