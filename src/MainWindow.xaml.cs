@@ -905,15 +905,19 @@ namespace BrideVex
                         ActionTile drag = (ActionTile)e.Data.GetData("Object");
                         if (!target.Equals(drag))
                         {
-                            // The dragged tile is applied first, then every other selected tile
-                            // relative to it. The grid positions read next belong to the tiles,
-                            // not to the actions, so they are unaffected by the swap.
-                            DropActionTile(drag, target, e.AllowedEffects);
+                            // The dragged tile and every other selected tile move by the same
+                            // offset, the tiles furthest along it first, so no tile is moved on
+                            // after another has landed on it. The grid positions belong to the
+                            // tiles, not to the actions, so they are unaffected by the swap.
                             int ostCol = (int)drag.GetValue(Grid.ColumnProperty);
                             int ostRow = (int)drag.GetValue(Grid.RowProperty);
                             int targCol = (int)target.GetValue(Grid.ColumnProperty);
                             int targRow = (int)target.GetValue(Grid.RowProperty);
-                            foreach (ActionTile til in selectedTiles)
+                            List<ActionTile> tiles = new List<ActionTile>(selectedTiles);
+                            tiles.Remove(drag);
+                            tiles.Add(drag);
+                            tiles.Sort((a, b) => (Grid.GetColumn(b) - Grid.GetColumn(a)) * (targCol - ostCol) + (Grid.GetRow(b) - Grid.GetRow(a)) * (targRow - ostRow));
+                            foreach (ActionTile til in tiles)
                             {
                                 if (!til.Equals(drag))
                                 {
@@ -929,6 +933,10 @@ namespace BrideVex
                                             DropActionTile(til, tilTarget, e.AllowedEffects);
                                         }
                                     }
+                                }
+                                else
+                                {
+                                    DropActionTile(drag, target, e.AllowedEffects);
                                 }
                             }
                             ((ProfilePanel)LogicalTreeHelper.GetParent(LogicalTreeHelper.GetParent(LogicalTreeHelper.GetParent(LogicalTreeHelper.GetParent(LogicalTreeHelper.GetParent(LogicalTreeHelper.GetParent(target))))))).pendingChanges = true;
