@@ -43,9 +43,9 @@ namespace BrideVex
 
         private void ActionEditor_Loaded(object sender, RoutedEventArgs e)
         {
-            AddToPanel(pnlBasics, "Name", myAct.Name, HorizontalAlignment.Left, null);
+            AddToPanel(pnlBasics, "Name", myAct.Name ?? "", HorizontalAlignment.Left, null);
             AddToPanel(pnlBasics, "State", myAct.State.ToString(), HorizontalAlignment.Left, null);
-            AddToPanel(pnlBasics, "UUID", myAct.UUID, HorizontalAlignment.Left, null);
+            AddToPanel(pnlBasics, "UUID", myAct.UUID ?? "", HorizontalAlignment.Left, null);
 
             if (myAct.Settings != null)
             {
@@ -54,10 +54,10 @@ namespace BrideVex
                     if (jp.Value is JArray)
                     {
                         int i = 1;
-                        foreach (JObject jo in jp.Value)
+                        foreach (JToken jo in jp.Value)
                         {
                             AddToPanel(pnlSettings, jp.Name, "Array Item " + (i++), HorizontalAlignment.Left, null);
-                            foreach (JProperty joo in jo.Properties())
+                            foreach (JProperty joo in jo.Children<JProperty>())
                             {
                                 AddToPanel(pnlSettings, joo.Name, joo.Value != null ? joo.Value.ToString() : "", HorizontalAlignment.Center, joo);
                             }
@@ -211,7 +211,18 @@ namespace BrideVex
             {
                 if (pt.isChanged)
                 {
-                    pt.prop.Value = pt.tbValue.Text;
+                    JValue old = pt.prop.Value as JValue;
+                    try
+                    {
+                        // A number or boolean is converted back from its shown text, so it keeps
+                        // its JSON type.
+                        pt.prop.Value = old != null && (old.Type == JTokenType.Integer || old.Type == JTokenType.Float || old.Type == JTokenType.Boolean) ? new JValue(Convert.ChangeType(pt.tbValue.Text, old.Value.GetType())) : pt.tbValue.Text;
+                    }
+                    catch (Exception)
+                    {
+                        // Text that is no such value is stored as a string.
+                        pt.prop.Value = pt.tbValue.Text;
+                    }
                 }
             }
             cbSettingsLocked.IsChecked = true;

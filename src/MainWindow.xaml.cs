@@ -1443,7 +1443,7 @@ namespace BrideVex
                             {
                                 foreach (JToken child in set.Value)
                                 {
-                                    foreach (var setp in ((JObject)child).Properties())
+                                    foreach (var setp in child.Children<JProperty>())
                                     {
                                         // Only a value that equals the old data exactly is
                                         // replaced. A value that merely contains it stays
