@@ -85,7 +85,7 @@ namespace BrideVex
                     string base64 = Convert.ToBase64String(File.ReadAllBytes(fileDialog.FileName));
                     this.SetNewImage(base64);
                 }
-                catch { tbValue.Text = ""; }
+                catch (Exception ex) { MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK); }
             }
         }
 
@@ -151,7 +151,7 @@ namespace BrideVex
                     {
                         File.WriteAllBytes(saveDlg.FileName, Convert.FromBase64String(tbValue.Text.Substring(pos)));
                     }
-                    catch { }
+                    catch (Exception ex) { MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK); }
                 }
             }
         }
@@ -191,7 +191,7 @@ namespace BrideVex
                         OnReplaceImages(args);
                     }
                 }
-                catch { tbValue.Text = ""; }
+                catch (Exception ex) { MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK); }
             }
         }
     }
