@@ -89,8 +89,8 @@ namespace BrideVex
                                 if (p2.Name.Equals("States"))
                                 {
                                     int i = 0;
-                                    // The index i counts only states that have an Image, so a
-                                    // state without one shifts later indices down.
+                                    // The index i counts every state, so a state without an Image
+                                    // leaves its index free.
                                     foreach (JObject jo2 in p2.Value)
                                     {
                                         foreach (JProperty p3 in jo2.Properties())
@@ -106,10 +106,11 @@ namespace BrideVex
                                                     stateImage = fi.FullName;
                                                     break;
                                                 }
-                                                this.stateicons.Add(uuid + "_" + i++, stateImage);
+                                                this.stateicons.Add(uuid + "_" + i, stateImage);
                                                 break;
                                             }
                                         }
+                                        i++;
                                     }
                                 }
                             }
