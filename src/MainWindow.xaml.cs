@@ -1733,8 +1733,9 @@ namespace BrideVex
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show("Generating images failed: " + ex.Message, "Error", MessageBoxButton.OK);
             }
             this.Cursor = oldCursor;
         }
@@ -1808,8 +1809,10 @@ namespace BrideVex
                                                         g.DrawImage(bitmap, 0, 0, 144, 144);
                                                     }
                                                     resized.Save(saveFileName, ImageFormat.Png);
+                                                    resized.Dispose();
                                                     nativ = false;
                                                 }
+                                                bitmap.Dispose();
                                             }
                                             if (nativ)
                                             {
@@ -1893,9 +1896,15 @@ namespace BrideVex
                             drawFormat.LineAlignment = System.Drawing.StringAlignment.Center; ;
                             drawFormat.Alignment = System.Drawing.StringAlignment.Center;
                             System.Drawing.Brush drawBrush = new SolidBrush(System.Drawing.Color.White);
-                            g.DrawString(title, new System.Drawing.Font("Arial", 12, System.Drawing.FontStyle.Bold), drawBrush, 144 / 2, 144 / 2, drawFormat);
+                            System.Drawing.Font drawFont = new System.Drawing.Font("Arial", 12, System.Drawing.FontStyle.Bold);
+                            g.DrawString(title, drawFont, drawBrush, 144 / 2, 144 / 2, drawFormat);
+                            drawFont.Dispose();
+                            drawBrush.Dispose();
+                            drawFormat.Dispose();
                         }
                         resized.Save(newName, ImageFormat.Png);
+                        resized.Dispose();
+                        bitmap.Dispose();
                     }
                 }
             }
