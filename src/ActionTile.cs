@@ -118,7 +118,7 @@ namespace BrideVex
 
         private void loadActionAssets(Action currAct)
         {
-            mainBorder.Background = Brushes.Transparent;            //findtags: colorless-tiles
+            mainBorder.Background = Brushes.Transparent;
 
             if (currAct != null)
             {
@@ -140,7 +140,7 @@ namespace BrideVex
                     }
                     else
                     {
-                        mainBorder.Background = Brushes.Black;          //findtags: colorless-tiles
+                        mainBorder.Background = Brushes.Black;
                     }
                 }
                 if (actImage != null)
@@ -272,7 +272,7 @@ namespace BrideVex
             }
             else
             {
-                mainBorder.Background = Brushes.Transparent;    //findtags: colorless-tiles
+                mainBorder.Background = Brushes.Transparent;
                 img.Children.Clear();
                 lbl.Content = "";
                 lbWarn.Visibility = Visibility.Hidden;
