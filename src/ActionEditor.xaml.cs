@@ -86,11 +86,11 @@ namespace BrideVex
         private void AddToPanel(StackPanel panel, string name, string value, HorizontalAlignment align, JProperty itprop)
         {
             PropertyTile prop = new PropertyTile(name, value, align, itprop);
-            if (value.ToString().StartsWith("data:image/png;base64,"))
+            if (value.StartsWith("data:image/png;base64,"))
             {
                 try
                 {
-                    byte[] data = System.Convert.FromBase64String(value.ToString().Substring(22));
+                    byte[] data = System.Convert.FromBase64String(value.Substring(22));
                     BitmapImage bitmapImage = new BitmapImage();
                     bitmapImage.BeginInit();
                     bitmapImage.StreamSource = new MemoryStream(data);
@@ -103,9 +103,9 @@ namespace BrideVex
                 {
                 }
             }
-            if (value.ToString().StartsWith("state"))
+            if (value.StartsWith("state"))
             {
-                string actImagePath = GetStatePath(myAct.UUID, value.ToString());
+                string actImagePath = GetStatePath(myAct.UUID, value);
                 if (actImagePath != null)
                 {
                     try
@@ -168,7 +168,7 @@ namespace BrideVex
 
             try
             {
-                int stateNum = Int32.Parse(state.ToString().Substring(5, state.ToString().Length - 9));
+                int stateNum = Int32.Parse(state.Substring(5, state.Length - 9));
                 foreach (Plugin p in MainWindow.allPlugins)
                 {
                     string stateImage = p.GetStateImageForAction(uuid, stateNum);
@@ -235,12 +235,10 @@ namespace BrideVex
             {
                 if (!(bool)cbSettingsLocked.IsChecked)
                 {
-                    int num = 0;
                     foreach (PropertyTile pt in pnlSettings.Children)
                     {
                         if ((pt.GetValueString() != null) && (pt.GetValueString().Contains(tbOldText.Text)))
                         {
-                            num++;
                             pt.SetValueString (pt.GetValueString().Replace(tbOldText.Text, tbNewText.Text));
                         }
                     }

@@ -57,7 +57,7 @@ namespace BrideVex
 
         public static string make2Digits(int val)
         {
-            string s = val.ToString() ?? "";
+            string s = val.ToString();
             if (val >= 0)
             {
                 if (val < 10)

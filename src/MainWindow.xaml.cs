@@ -748,7 +748,7 @@ namespace BrideVex
                 foreach (ActionTile til in tpanel.actionPanel.Children)
                 {
                     til.AllowDrop = true;
-                    til.MouseMove -= Til_MouseMove; ;
+                    til.MouseMove -= Til_MouseMove;
                     til.Drop -= Til_Drop;
                     til.DragEnter -= Til_DragEnter;
                     til.DragLeave -= Til_DragLeave;
@@ -1339,7 +1339,7 @@ namespace BrideVex
             foreach (ActionTile til in tpanel.actionPanel.Children)
             {
                 til.AllowDrop = true;
-                til.MouseMove += Til_MouseMove; ;
+                til.MouseMove += Til_MouseMove;
                 til.Drop += Til_Drop;
                 til.DragEnter += Til_DragEnter;
                 til.DragLeave += Til_DragLeave;
@@ -1758,7 +1758,7 @@ namespace BrideVex
                     string profID = Guid.NewGuid().ToString();
                     foreach (string key in contr.Actions.Keys)
                     {
-                        Models.Action action = (Models.Action)contr.Actions[key];
+                        Models.Action action = contr.Actions[key];
                         if (action.UUID.StartsWith("com.melbetra-si.aao") && action.Settings!=null)
                         {
                             action.Settings["profileID"] = profID;
@@ -1768,7 +1768,7 @@ namespace BrideVex
                     }
                     foreach (string key in contr.Actions.Keys)
                     {
-                        Models.Action action = (Models.Action)contr.Actions[key];
+                        Models.Action action = contr.Actions[key];
                         if (profID != null)
                         {
                             // The image name is derived from profile ID plus tile key, with the
@@ -1893,7 +1893,7 @@ namespace BrideVex
                             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                             g.DrawImage(bitmap, 0, 0, 144, 144);
                             System.Drawing.StringFormat drawFormat = new System.Drawing.StringFormat();
-                            drawFormat.LineAlignment = System.Drawing.StringAlignment.Center; ;
+                            drawFormat.LineAlignment = System.Drawing.StringAlignment.Center;
                             drawFormat.Alignment = System.Drawing.StringAlignment.Center;
                             System.Drawing.Brush drawBrush = new SolidBrush(System.Drawing.Color.White);
                             System.Drawing.Font drawFont = new System.Drawing.Font("Arial", 12, System.Drawing.FontStyle.Bold);

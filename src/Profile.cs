@@ -279,7 +279,7 @@ namespace BrideVex
                 }
             }
 
-            string fakePath = Path.Combine(new string[] { this.myPath.FullName + ".fake" } );
+            string fakePath = this.myPath.FullName + ".fake";
             this.SaveNewProfile(fakePath);
             //save subprofiles
             if ( this.subProfiles != null && this.subProfiles.Count > 0 )
