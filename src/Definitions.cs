@@ -104,8 +104,8 @@ namespace BrideVex
                 {
                     // Age is measured from the last write, so a file appended to recently is kept
                     // even if it was created long ago.
-                    TimeSpan num = new TimeSpan(DateTime.Now.Ticks - fi.LastWriteTime.Ticks);
-                    if (num.TotalDays >= 3)
+                    TimeSpan age = new TimeSpan(DateTime.Now.Ticks - fi.LastWriteTime.Ticks);
+                    if (age.TotalDays >= 3)
                     {
                         try
                         {

@@ -223,11 +223,11 @@ namespace BrideVex
         /// The uppercase folder name only matches on case-insensitive file systems; errors are
         /// ignored.
         /// </summary>
-        public void Delete( string elgatoPath )
+        public void Delete( string profilesPath )
         {
             try
             {
-                string dirPath = Path.Combine(elgatoPath, this.uuid).ToUpper();
+                string dirPath = Path.Combine(profilesPath, this.uuid).ToUpper();
                 if (Directory.Exists(dirPath))
                 {
                     Directory.Delete(dirPath, true);
@@ -242,7 +242,7 @@ namespace BrideVex
         /// Deletes the profile folder and promotes a leftover ".fake" folder in its place; a
         /// failure is thrown to the caller.
         /// </summary>
-        public void Clean(string elgatoPath)
+        public void Clean(string profilesPath)
         {
             string dirPath = this.myPath.FullName;
             string dirPathFake = this.myPath.FullName + ".fake";
@@ -284,10 +284,10 @@ namespace BrideVex
             //save subprofiles
             if ( this.subProfiles != null && this.subProfiles.Count > 0 )
             {
-                string fakePath2 = Path.Combine(fakePath, "Profiles");
+                string subProfilesPath = Path.Combine(fakePath, "Profiles");
                 foreach( Profile prof in this.subProfiles )
                 {
-                    this.SaveSubProfile(prof, fakePath2);
+                    this.SaveSubProfile(prof, subProfilesPath);
                 }
             }
             this.hasChanged = false;
@@ -321,10 +321,10 @@ namespace BrideVex
             subProf.hasChanged = false;
             if (subProf.subProfiles != null && subProf.subProfiles.Count > 0)
             {
-                string newBasePath2 = Path.Combine(newPath, "Profiles");
+                string subProfilesPath = Path.Combine(newPath, "Profiles");
                 foreach (Profile prof in subProf.subProfiles)
                 {
-                    this.SaveSubProfile(prof, newBasePath2);
+                    this.SaveSubProfile(prof, subProfilesPath);
                 }
             }
         }
@@ -365,10 +365,10 @@ namespace BrideVex
             //save subprofiles
             if (this.subProfiles != null)
             {
-                string myPath2 = Path.Combine(this.myPath.FullName, "Profiles");
+                string subProfilesPath = Path.Combine(this.myPath.FullName, "Profiles");
                 foreach (Profile pr in this.subProfiles)
                 {
-                    pr.SaveNew(myPath2);
+                    pr.SaveNew(subProfilesPath);
                 }
             }
             this.isNew = false;

@@ -43,11 +43,11 @@ namespace BrideVex
             return guid.Equals(other.guid);
         }
 
-        public void Delete(string elgatoPath)
+        public void Delete(string profilesPath)
         {
             // ToUpper runs on the whole combined path, so the base folder is upper-cased along
             // with the guid.
-            string profilePath = Path.Combine(elgatoPath, guid.ToString()).ToUpper() + ".sdProfile";
+            string profilePath = Path.Combine(profilesPath, guid.ToString()).ToUpper() + ".sdProfile";
             // Deletes recursively, and a missing folder is skipped; a failure is thrown to the
             // caller.
             if (Directory.Exists(profilePath)) Directory.Delete(profilePath, true);
