@@ -207,15 +207,15 @@ namespace BrideVex
             }
         }
 
-        private void GetProfiles(DirectoryInfo pluginDir, Dictionary<string, SDDevice> profDict)
+        private void GetProfiles(DirectoryInfo profilesDir, Dictionary<string, SDDevice> profDict)
         {
             // A rescan forgets queued deletions and the per-model counters, so deletions that were
             // not yet saved are discarded by a reload.
             this.toDelete.Clear();
             this.allModels.Clear();
             profDict.Clear();
-            DirectoryInfo[] allFiles = pluginDir.GetDirectories("*.sdProfile");
-            foreach (DirectoryInfo profile in allFiles)
+            DirectoryInfo[] profileDirs = profilesDir.GetDirectories("*.sdProfile");
+            foreach (DirectoryInfo profile in profileDirs)
             {
                 FileInfo manifest = new FileInfo(Path.Combine(profile.FullName, "manifest.json"));
 
@@ -312,8 +312,8 @@ namespace BrideVex
             master.profiles.Clear();
             // Every subfolder is examined here. The nested overload below only looks at folders
             // ending in .sdProfile.
-            DirectoryInfo[] allFiles = subpath.GetDirectories();
-            foreach (DirectoryInfo profile in allFiles)
+            DirectoryInfo[] profileDirs = subpath.GetDirectories();
+            foreach (DirectoryInfo profile in profileDirs)
             {
                 FileInfo manifest = new FileInfo(Path.Combine(profile.FullName, "manifest.json"));
 
@@ -347,15 +347,15 @@ namespace BrideVex
                                     // makes the catch drop the whole manifest, including any
                                     // Profile objects already built from it that were not yet
                                     // added.
-                                    int cols = int.Parse(parts[0]);
-                                    int rows = int.Parse(parts[1]);
-                                    if (cols > prof.maxX)
+                                    int col = int.Parse(parts[0]);
+                                    int row = int.Parse(parts[1]);
+                                    if (col > prof.maxX)
                                     {
-                                        prof.maxX = cols;
+                                        prof.maxX = col;
                                     }
-                                    if (rows > prof.maxY)
+                                    if (row > prof.maxY)
                                     {
-                                        prof.maxY = rows;
+                                        prof.maxY = row;
                                     }
                                     string? mainImg = pair.Value.GetMainImage();
                                     if (mainImg != null && mainImg.Length > 0)
@@ -387,8 +387,8 @@ namespace BrideVex
         private void GetSubProfiles(DirectoryInfo subpath, Profile master)
         {
             master.subProfiles.Clear();
-            DirectoryInfo[] allFiles = subpath.GetDirectories("*.sdProfile");
-            foreach (DirectoryInfo profile in allFiles)
+            DirectoryInfo[] profileDirs = subpath.GetDirectories("*.sdProfile");
+            foreach (DirectoryInfo profile in profileDirs)
             {
                 FileInfo manifest = new FileInfo(Path.Combine(profile.FullName, "manifest.json"));
 
@@ -411,15 +411,15 @@ namespace BrideVex
                                 {
                                     prof.numTiles++;
                                     string[] parts = pair.Key.Split(',');
-                                    int cols = int.Parse(parts[0]);
-                                    int rows = int.Parse(parts[1]);
-                                    if (cols > prof.maxX)
+                                    int col = int.Parse(parts[0]);
+                                    int row = int.Parse(parts[1]);
+                                    if (col > prof.maxX)
                                     {
-                                        prof.maxX = cols;
+                                        prof.maxX = col;
                                     }
-                                    if (rows > prof.maxY)
+                                    if (row > prof.maxY)
                                     {
-                                        prof.maxY = rows;
+                                        prof.maxY = row;
                                     }
                                     string? mainImg = pair.Value.GetMainImage();
                                     if (mainImg != null && mainImg.Length > 0)
@@ -487,9 +487,9 @@ namespace BrideVex
                 if (ite != null)
                 {
                     SetTreeViewItemHeader(ite, prof);
-                    foreach (var dumpProf in prof.subProfiles)
+                    foreach (var subProf in prof.subProfiles)
                     {
-                        UpdateTreeView(dumpProf);
+                        UpdateTreeView(subProf);
                     }
                     DoEvents();
                     somethingChanged.IsChecked = true;
@@ -753,7 +753,7 @@ namespace BrideVex
                     til.DragEnter -= Til_DragEnter;
                     til.DragLeave -= Til_DragLeave;
                     til.PreviewMouseDoubleClick -= Til_MouseDoubleClick;
-                    til.PreviewMouseLeftButtonDown -= Til_MouseLeftButtonUp;
+                    til.PreviewMouseLeftButtonDown -= Til_PreviewMouseLeftButtonDown;
                     til.MouseRightButtonUp -= Til_MouseRightButtonUp;
                 }
                 actionBorder.Child = null;
@@ -791,8 +791,8 @@ namespace BrideVex
                             {
                                 drag.ShowAction(target.myAction);
                             }
-                            int ostCol = (int)drag.GetValue(Grid.ColumnProperty);
-                            int ostRow = (int)drag.GetValue(Grid.RowProperty);
+                            int dragCol = (int)drag.GetValue(Grid.ColumnProperty);
+                            int dragRow = (int)drag.GetValue(Grid.RowProperty);
                             int targCol = (int)target.GetValue(Grid.ColumnProperty);
                             int targRow = (int)target.GetValue(Grid.RowProperty);
                             foreach (ActionTile til in selectedTiles)
@@ -807,8 +807,8 @@ namespace BrideVex
                                     // For example, dragging (1,0) onto (3,1) sends a selected tile
                                     // at (2,0) to (4,1). Tiles that would land outside the 8×4
                                     // grid are skipped.
-                                    int newCol = targCol + (tilCol - ostCol);
-                                    int newRow = targRow + (tilRow - ostRow);
+                                    int newCol = targCol + (tilCol - dragCol);
+                                    int newRow = targRow + (tilRow - dragRow);
                                     if (newCol >= 0 && newCol < 8 && newRow >= 0 && newRow < 4)
                                     {
                                         // This climbs exactly three logical parents from a tile to
@@ -859,8 +859,8 @@ namespace BrideVex
                             }
                             // This must mirror the offset arithmetic in Til_DragEnter so that the
                             // same preview tiles are reverted.
-                            int ostCol = (int)drag.GetValue(Grid.ColumnProperty);
-                            int ostRow = (int)drag.GetValue(Grid.RowProperty);
+                            int dragCol = (int)drag.GetValue(Grid.ColumnProperty);
+                            int dragRow = (int)drag.GetValue(Grid.RowProperty);
                             int targCol = (int)target.GetValue(Grid.ColumnProperty);
                             int targRow = (int)target.GetValue(Grid.RowProperty);
                             foreach (ActionTile til in selectedTiles)
@@ -869,8 +869,8 @@ namespace BrideVex
                                 {
                                     int tilCol = (int)til.GetValue(Grid.ColumnProperty);
                                     int tilRow = (int)til.GetValue(Grid.RowProperty);
-                                    int newCol = targCol + (tilCol - ostCol);
-                                    int newRow = targRow + (tilRow - ostRow);
+                                    int newCol = targCol + (tilCol - dragCol);
+                                    int newRow = targRow + (tilRow - dragRow);
                                     if (newCol >= 0 && newCol < 8 && newRow >= 0 && newRow < 4)
                                     {
                                         ActionTile tilTarget = ((TilePanel)LogicalTreeHelper.GetParent(LogicalTreeHelper.GetParent(LogicalTreeHelper.GetParent(target)))).GetTileAtCoordinates(newCol, newRow)!;
@@ -909,22 +909,22 @@ namespace BrideVex
                             // offset, the tiles furthest along it first, so no tile is moved on
                             // after another has landed on it. The grid positions belong to the
                             // tiles, not to the actions, so they are unaffected by the swap.
-                            int ostCol = (int)drag.GetValue(Grid.ColumnProperty);
-                            int ostRow = (int)drag.GetValue(Grid.RowProperty);
+                            int dragCol = (int)drag.GetValue(Grid.ColumnProperty);
+                            int dragRow = (int)drag.GetValue(Grid.RowProperty);
                             int targCol = (int)target.GetValue(Grid.ColumnProperty);
                             int targRow = (int)target.GetValue(Grid.RowProperty);
                             List<ActionTile> tiles = new List<ActionTile>(selectedTiles);
                             tiles.Remove(drag);
                             tiles.Add(drag);
-                            tiles.Sort((a, b) => (Grid.GetColumn(b) - Grid.GetColumn(a)) * (targCol - ostCol) + (Grid.GetRow(b) - Grid.GetRow(a)) * (targRow - ostRow));
+                            tiles.Sort((a, b) => (Grid.GetColumn(b) - Grid.GetColumn(a)) * (targCol - dragCol) + (Grid.GetRow(b) - Grid.GetRow(a)) * (targRow - dragRow));
                             foreach (ActionTile til in tiles)
                             {
                                 if (!til.Equals(drag))
                                 {
                                     int tilCol = (int)til.GetValue(Grid.ColumnProperty);
                                     int tilRow = (int)til.GetValue(Grid.RowProperty);
-                                    int newCol = targCol + (tilCol - ostCol);
-                                    int newRow = targRow + (tilRow - ostRow);
+                                    int newCol = targCol + (tilCol - dragCol);
+                                    int newRow = targRow + (tilRow - dragRow);
                                     if (newCol >= 0 && newCol < 8 && newRow >= 0 && newRow < 4)
                                     {
                                         ActionTile tilTarget = ((TilePanel)LogicalTreeHelper.GetParent(LogicalTreeHelper.GetParent(LogicalTreeHelper.GetParent(target)))).GetTileAtCoordinates(newCol, newRow)!;
@@ -1154,7 +1154,7 @@ namespace BrideVex
                         til.DragEnter -= Til_DragEnter;
                         til.DragLeave -= Til_DragLeave;
                         til.PreviewMouseDoubleClick -= Til_MouseDoubleClick;
-                        til.PreviewMouseLeftButtonDown -= Til_MouseLeftButtonUp;
+                        til.PreviewMouseLeftButtonDown -= Til_PreviewMouseLeftButtonDown;
                         til.MouseRightButtonUp -= Til_MouseRightButtonUp;
                         int column = Grid.GetColumn(til);
                         int row = Grid.GetRow(til);
@@ -1346,7 +1346,7 @@ namespace BrideVex
                 til.PreviewMouseDoubleClick += Til_MouseDoubleClick;
                 // Left button down toggles selection. Because this is a Preview event marked
                 // handled, the tile does not see the normal bubbling button-down.
-                til.PreviewMouseLeftButtonDown += Til_MouseLeftButtonUp;
+                til.PreviewMouseLeftButtonDown += Til_PreviewMouseLeftButtonDown;
                 til.MouseRightButtonUp += Til_MouseRightButtonUp;
             }
             actionBorder.Child = pan;
@@ -1375,7 +1375,7 @@ namespace BrideVex
             }
         }
 
-        private void Til_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void Til_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             ActionTile til = (sender as ActionTile)!;
             if (!selectedTiles.Contains(til))
@@ -1541,14 +1541,14 @@ namespace BrideVex
                 }
                 else if (obj is Profile)
                 {
-                    Profile dialProf = (Profile)obj;
-                    SdProfile? delProf = dialProf.topProfile;
+                    Profile currProf = (Profile)obj;
+                    SdProfile? delProf = currProf.topProfile;
                     // Walks up parent links to the top profile that owns this page, because a page
                     // cannot be deleted on its own. Without an owner, nothing is deleted.
-                    while (delProf == null && dialProf != null)
+                    while (delProf == null && currProf != null)
                     {
-                        dialProf = dialProf.parent!;
-                        delProf = dialProf?.topProfile;
+                        currProf = currProf.parent!;
+                        delProf = currProf?.topProfile;
                     }
                     if (delProf != null)
                     {

@@ -54,15 +54,15 @@ namespace BrideVex
             // This sorts the caller's list in place, so the order persists after this call.
             // Profile must be comparable, or Sort throws InvalidOperationException.
             profs.Sort();
-            foreach (Profile _profile in profs)
+            foreach (Profile prof in profs)
             {
                 TreeViewItem ite = new TreeViewItem();
-                SetTreeViewItemHeader(ite, _profile);
-                ite.Tag = _profile;
-                if (_profile.subProfiles.Count > 0)
+                SetTreeViewItemHeader(ite, prof);
+                ite.Tag = prof;
+                if (prof.subProfiles.Count > 0)
                 {
                     // The recursion is as deep as the sub-profile nesting.
-                    AddProfileToNode(ite, _profile.subProfiles);
+                    AddProfileToNode(ite, prof.subProfiles);
                 }
                 groupItem.Items.Add(ite);
             }
